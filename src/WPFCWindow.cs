@@ -37,6 +37,7 @@ namespace WPFC {
     private const uint WM_SHOWWINDOW = 24;
     private const uint WM_COMMAND = 273;
     private const uint IDCANCEL = 2;
+    private const uint TCN_SELCHANGE = 0xFDD9;
     /// <summary>
     /// Bit tested in WPFCTag.GetStyle() by InitializeControls; when it is set, a TextBox keeps its
     /// selection highlighted while unfocused.
@@ -254,6 +255,23 @@ namespace WPFC {
     #endregion
 
     #region Public Methods
+
+    /// <summary>
+    /// The start that the host calls after the constructor: stores the delegate window and the
+    /// content grid, makes the native window the owner, tags and wires every control, and
+    /// subscribes the window's own Loaded and KeyDown handlers.
+    /// </summary>
+    public unsafe void InitializeWindow(HWND__* hDelegateHwnd, Grid grid) {
+      mDelegateHwnd = hDelegateHwnd;
+      mGrid = grid;
+      Tag = new WPFCTag(this);
+      new System.Windows.Interop.WindowInteropHelper(this).Owner = new IntPtr(hDelegateHwnd);
+      mTabControl = WPFCHelper.FindLogicalChild(grid, element => element is TabControl) as TabControl;
+      Content = grid;
+      InitializeControls(this);
+      Loaded += OnLoaded;
+      KeyDown += OnKeyDown;
+    }
 
     /// <summary>
     /// Closes from code rather than by user command, so OnClosing lets the close proceed instead of
@@ -1006,6 +1024,16 @@ namespace WPFC {
     }
 
     /// <summary>
+    /// Gives an element with a nonzero ID and no live native window a hidden STATIC child of
+    /// hNativeParent whose control ID is the element's ID, stored in the element's WPFCTag.
+    /// </summary>
+    private unsafe void CreateNativeControlHwnd(FrameworkElement element, HWND__* hNativeParent) {
+      WPFCTag tag = element.Tag as WPFCTag;
+      if (tag != null && tag.GetID() != 0 && (tag.GetHwnd() == null || NativeMethods.IsWindow(tag.GetHwnd()) == 0))
+        tag.SetHwnd(NativeMethods.CreateHiddenChild(hNativeParent, tag.GetID()));
+    }
+
+    /// <summary>
     /// Destroys the element's native window if it has one; elements without a handle are skipped.
     /// </summary>
     private unsafe void DestroyNativeControlHwnd(FrameworkElement element, HWND__* hNativeParent) {
@@ -1048,7 +1076,23 @@ namespace WPFC {
       IsOpen = true;
     }
 
-    private void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+    private unsafe void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+      // A registered accelerator key posts its command as WM_COMMAND and is not handled further.
+      Key key = (e.Key == Key.System) ? e.SystemKey : e.Key;
+      int cmd = GetAcceleratorCmd(GetDelegateHwnd(), GetCurrentModifier(), key);
+      if (cmd != 0) {
+        this.DispatchMessage(WM_COMMAND, (uint) cmd, 0, true, (object) null);
+        e.Handled = true;
+      }
+    }
+
+    /// <summary>
+    /// Posts WM_COMMAND TCN_SELCHANGE with the new index for the tab control's own selection
+    /// changes only, not for selectors inside its tabs.
+    /// </summary>
+    private void OnTabSelectionChanged(object sender, SelectionChangedEventArgs e) {
+      if (e.OriginalSource == mTabControl)
+        WPFCHelper.PostCommand(mTabControl, TCN_SELCHANGE, mTabControl.SelectedIndex);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
