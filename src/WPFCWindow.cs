@@ -1076,10 +1076,13 @@ namespace WPFC {
       IsOpen = true;
     }
 
-    private unsafe void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
+    private void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
       // A registered accelerator key posts its command as WM_COMMAND and is not handled further.
       Key key = (e.Key == Key.System) ? e.SystemKey : e.Key;
-      int cmd = GetAcceleratorCmd(GetDelegateHwnd(), GetCurrentModifier(), key);
+      int cmd;
+      unsafe {
+        cmd = GetAcceleratorCmd(GetDelegateHwnd(), GetCurrentModifier(), key);
+      }
       if (cmd != 0) {
         this.DispatchMessage(WM_COMMAND, (uint) cmd, 0, true, (object) null);
         e.Handled = true;
