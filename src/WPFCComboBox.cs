@@ -2,7 +2,6 @@
  * Combo box handlers, posted to the native side as a combo box control's CBN_* notifications.
  */
 using System;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -19,11 +18,6 @@ namespace WPFC {
     private const uint CBN_SELENDOK = 9;
     private const uint CBN_SELENDCANCEL = 10;
 
-    /// <summary>
-    /// Combos that focus is within, so that focus moving inside a combo posts nothing.
-    /// </summary>
-    static readonly HashSet<object> mFocused = new HashSet<object>();
-
     public static void OnSelectionChanged(object sender, SelectionChangedEventArgs e) {
       WPFCHelper.PostCommand(sender, CBN_SELCHANGE);
     }
@@ -34,19 +28,26 @@ namespace WPFC {
     }
 
     /// <summary>
-    /// Posts CBN_SETFOCUS only when focus comes from outside the combo.
+    /// Posts CBN_SETFOCUS only when focus comes from outside the combo; the combo's tag marks that
+    /// focus is within it, so that focus moving inside the combo posts nothing.
     /// </summary>
     public static void OnGotFocus(object sender, RoutedEventArgs e) {
-      if (mFocused.Add(sender))
+      WPFCTag tag = (WPFCTag) ((ComboBox) sender).Tag;
+      if (!Equals(tag.GetUserData(), "Focused")) {
+        tag.SetUserData("Focused");
         WPFCHelper.PostCommand(sender, CBN_SETFOCUS);
+      }
     }
 
     /// <summary>
     /// Posts CBN_KILLFOCUS only when focus has left the combo.
     /// </summary>
     public static void OnLostFocus(object sender, RoutedEventArgs e) {
-      if (!((ComboBox) sender).IsKeyboardFocusWithin && mFocused.Remove(sender))
+      WPFCTag tag = (WPFCTag) ((ComboBox) sender).Tag;
+      if (!((ComboBox) sender).IsKeyboardFocusWithin && Equals(tag.GetUserData(), "Focused")) {
+        tag.SetUserData(null);
         WPFCHelper.PostCommand(sender, CBN_KILLFOCUS);
+      }
     }
 
     public static void OnTextChanged(object sender, TextChangedEventArgs e) {

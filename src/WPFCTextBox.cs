@@ -2,7 +2,6 @@
  * Text box and password box handlers: edit notifications, key downs and IME composition, posted
  * to the native side as an edit control's would be.
  */
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -17,11 +16,6 @@ namespace WPFC {
     private const uint EN_KILLFOCUS = 0x200;
     private const uint EN_CHANGE = 0x300;
     private const uint EN_MAXTEXT = 0x501;
-
-    /// <summary>
-    /// Text boxes in which an IME composition has started and not yet ended.
-    /// </summary>
-    static readonly HashSet<object> mComposing = new HashSet<object>();
 
     /// <summary>
     /// Posts WM_KEYDOWN with the virtual-key code as wParam and the control ID as lParam.
@@ -80,19 +74,25 @@ namespace WPFC {
       }
     }
 
+    /// <summary>
+    /// The box's tag marks it as composing until OnPreviewTextInput ends the composition.
+    /// </summary>
     public static void OnTextCompInputStart(object sender, TextCompositionEventArgs e) {
-      mComposing.Add(sender);
+      ((WPFCTag) ((TextBox) sender).Tag).SetUserData("Composing");
       WPFCHelper.PostNotification(sender, WM_IME_STARTCOMPOSITION, (uint) WPFCHelper.GetID(sender), 0);
     }
 
     public static void OnSelectionChanged(object sender, RoutedEventArgs e) {
-      if (mComposing.Contains(sender))
+      if (Equals(((WPFCTag) ((TextBox) sender).Tag).GetUserData(), "Composing"))
         WPFCHelper.PostNotification(sender, WM_IME_COMPOSITION, (uint) WPFCHelper.GetID(sender), 0);
     }
 
     public static void OnPreviewTextInput(object sender, TextCompositionEventArgs e) {
-      if (mComposing.Remove(sender))
+      WPFCTag tag = (WPFCTag) ((TextBox) sender).Tag;
+      if (Equals(tag.GetUserData(), "Composing")) {
+        tag.SetUserData(null);
         WPFCHelper.PostNotification(sender, WM_IME_ENDCOMPOSITION, (uint) WPFCHelper.GetID(sender), 0);
+      }
     }
   }
 }
