@@ -304,7 +304,7 @@ namespace WPFC {
     public unsafe int DispatchMessage(uint message, uint wParam, int lParam, [MarshalAs(UnmanagedType.U1)] bool post, object @object) {
       HWND__* hwnd = GetDelegateHwnd();
       if (@object != null) {
-        HWND__* hObjectWnd = WPFCHelper.GetObjectHwnd((object) @object);
+        HWND__* hObjectWnd = WPFCHelper.GetObjectHwnd(@object);
         // If the object has its own native handle, the message goes to that handle's parent
         // instead of the delegate window.
         if (hObjectWnd != null)
@@ -438,7 +438,7 @@ namespace WPFC {
       else {
         // mGrid is marked as a focus scope so that GetFocusedElement has a scope to answer for.
         FocusManager.SetIsFocusScope(this.mGrid, true);
-        IInputElement focused = FocusManager.GetFocusedElement((DependencyObject) this.mGrid);
+        IInputElement focused = FocusManager.GetFocusedElement(this.mGrid);
         if (focused == null)
           focused = this.mFocusedObject;
         element = focused as UIElement;
@@ -455,7 +455,7 @@ namespace WPFC {
       // mFocusedObject and keyboard focus are all moved to newFocus.
       if (newFocus != null) {
         FocusManager.SetIsFocusScope(this.mGrid, true);
-        FocusManager.SetFocusedElement((DependencyObject) this.mGrid, (IInputElement) newFocus);
+        FocusManager.SetFocusedElement(this.mGrid, newFocus);
         newFocus.InvalidateArrange();
         this.mFocusedObject = newFocus;
         Keyboard.Focus(newFocus);
@@ -468,7 +468,7 @@ namespace WPFC {
     /// Will be used by GetDefaultButton, GetCancelButton
     /// </summary>
     public Button GetButton(object parent, string propertyName) {
-      Button button1 = (Button) null;
+      Button button1 = null;
       DependencyObject parent1 = (DependencyObject) parent;
       // Depth-first search of the visual tree first; each child is tested, then searched
       // recursively before its next sibling. Only "IsDefault" and "IsCancel" can match, via
@@ -480,7 +480,7 @@ namespace WPFC {
           if (frameworkElement != null && this.ButtonWithProperty(frameworkElement as Button, propertyName))
             return frameworkElement as Button;
         }
-        button1 = this.GetButton((object) child, propertyName);
+        button1 = this.GetButton(child, propertyName);
         if (button1 != null)
           return button1;
       }
@@ -547,7 +547,7 @@ namespace WPFC {
           defbtn.IsDefault = false;
         mDefaultButton = btn;
       } else if (mDefaultButton == btn)
-        mDefaultButton = (Button) null;
+        mDefaultButton = null;
       btn.IsDefault = isDefault;
     }
 
@@ -563,7 +563,7 @@ namespace WPFC {
       if (defOldBtn != null)
         button2 = defOldBtn;
       else
-        button2 = this.GetDefaultButton((object) this);
+        button2 = this.GetDefaultButton(this);
       if (button2 != null)
         button2.IsDefault = false;
       // If nID does not resolve to a Button, the method returns without marking a new default.
@@ -587,8 +587,8 @@ namespace WPFC {
     public void ReplaceControl(Control oldControl, Control newControl) {
       // Inserting at the old control's index before removing it keeps the new control in the same
       // position in the grid's child order. oldControl must be a direct child of mGrid.
-      this.mGrid.Children.Insert(this.mGrid.Children.IndexOf((UIElement)oldControl), (UIElement)newControl);
-      this.mGrid.Children.Remove((UIElement)oldControl);
+      this.mGrid.Children.Insert(this.mGrid.Children.IndexOf(oldControl), newControl);
+      this.mGrid.Children.Remove(oldControl);
     }
 
     /// <summary>
@@ -727,7 +727,7 @@ namespace WPFC {
       base.OnRender(drawingContext);
       // Every WPF render posts WM_PAINT to the delegate window without waiting for it to be
       // handled.
-      this.DispatchMessage(WM_PAINT, 0, 0, true, (object) null);
+      this.DispatchMessage(WM_PAINT, 0, 0, true, null);
     }
 
     protected override void OnClosing(CancelEventArgs e) {
@@ -748,9 +748,9 @@ namespace WPFC {
           if (tag != null && Equals(tag.GetUserData(), "IDCANCELSent"))
             tag.SetUserData("");
           else
-            DispatchMessage(WM_COMMAND, IDCANCEL, 0, true, (object) null);
+            DispatchMessage(WM_COMMAND, IDCANCEL, 0, true, null);
         } else
-          DispatchMessage(WM_CLOSE, 0, 0, true, (object) null);
+          DispatchMessage(WM_CLOSE, 0, 0, true, null);
       } else {
         base.OnClosing(e);
         // Close requested through CloseWindow: the close proceeds. Modal windows skip the focus
@@ -779,7 +779,7 @@ namespace WPFC {
       // Only a CloseWindow close posts WM_CLOSE here. A user close already posted WM_CLOSE or
       // IDCANCEL from OnClosing.
       if (!mCloseByCommand)
-        DispatchMessage(WM_CLOSE, 0, 0, true, (object) null);
+        DispatchMessage(WM_CLOSE, 0, 0, true, null);
       mCloseByCommand = true;
     }
 
@@ -902,10 +902,10 @@ namespace WPFC {
                 Trigger trigger = new Trigger();
                 trigger.Property = TextBox.IsFocusedProperty;
                 trigger.Value = false;
-                Setter setterFS = new Setter((Control.ForegroundProperty), System.Windows.SystemColors.ControlTextBrush);
-                trigger.Setters.Add((SetterBase)setterFS);
+                Setter setterFS = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.ControlTextBrush);
+                trigger.Setters.Add(setterFS);
                 Setter changeHighlightColorWhenNotFocusedSetter = new Setter(TextBoxBase.SelectionBrushProperty, System.Windows.SystemColors.HighlightBrush);
-                trigger.Setters.Add((SetterBase)changeHighlightColorWhenNotFocusedSetter);
+                trigger.Setters.Add(changeHighlightColorWhenNotFocusedSetter);
                 Style style = new Style(typeof(TextBox));
                 style.Triggers.Add(trigger);
                 textBox.SetValue(TextBox.StyleProperty, style);
@@ -940,8 +940,8 @@ namespace WPFC {
               Trigger trigger = new Trigger();
               trigger.Property = ComboBox.IsEnabledProperty;
               trigger.Value = false;
-              Setter setterFS = new Setter((Control.ForegroundProperty), System.Windows.SystemColors.GrayTextBrush);
-              trigger.Setters.Add((SetterBase)setterFS);
+              Setter setterFS = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.GrayTextBrush);
+              trigger.Setters.Add(setterFS);
               Style style = new Style(typeof(ComboBox));
               style.Triggers.Add(trigger);
               combo.SetValue(FrameworkElement.StyleProperty, style);
@@ -1059,7 +1059,7 @@ namespace WPFC {
         this.MinHeight = this.ActualHeight;
       // Sent rather than posted, so the native side handles WM_SHOWWINDOW (wParam 1) before
       // loading continues.
-      this.DispatchMessage(WM_SHOWWINDOW, 1, 0, false, (object) null);
+      this.DispatchMessage(WM_SHOWWINDOW, 1, 0, false, null);
 
       // If the window was not moved or resized, center it on its owner.
       if (!this.mMovedAndResized) {
@@ -1084,7 +1084,7 @@ namespace WPFC {
         cmd = GetAcceleratorCmd(GetDelegateHwnd(), GetCurrentModifier(), key);
       }
       if (cmd != 0) {
-        this.DispatchMessage(WM_COMMAND, (uint) cmd, 0, true, (object) null);
+        this.DispatchMessage(WM_COMMAND, (uint) cmd, 0, true, null);
         e.Handled = true;
       }
     }
