@@ -280,14 +280,10 @@ namespace WPFC {
     public void CloseWindow([MarshalAs(UnmanagedType.U1)] bool result) {
       mCloseByCommand = false;
       if (IsOpen) {
-        bool? dialogResult;
-        dialogResult = this.DialogResult;
         // DialogResult is overwritten with result only when it already has a value; a null
         // DialogResult stays null.
-        if (dialogResult != null) {
-          dialogResult = result;
-          this.DialogResult = new bool?(dialogResult.GetValueOrDefault());
-        }
+        if (this.DialogResult != null)
+          this.DialogResult = result;
         Close();
       }
       // Restored after Close() returns so that later user closes are again cancelled and
@@ -322,8 +318,7 @@ namespace WPFC {
     public unsafe HWND__* GetDelegateHwnd() {
       // Asserts that a delegate handle exists; because of the DEBUG define, a null handle triggers
       // the assert in any build.
-      byte num = (byte) (this.mDelegateHwnd != null ? 1 : 0);
-      Debug.Assert(num != (byte)0);
+      Debug.Assert(this.mDelegateHwnd != null);
       return this.mDelegateHwnd;
     }
 
@@ -536,8 +531,7 @@ namespace WPFC {
     /// Easy way to set a default button..
     /// </summary>
     public void SetDefaultButton(Button btn, [MarshalAs(UnmanagedType.U1)] bool isDefault) {
-      byte num = (byte) (btn != null ? 1 : 0);
-      Debug.Assert(num != (byte)0);
+      Debug.Assert(btn != null);
       // Making btn default first clears IsDefault on the cached default, so only one button is
       // flagged through this path. Clearing it drops the cache only when btn is the cached button.
       // btn must not be null.
@@ -635,14 +629,12 @@ namespace WPFC {
     }
 
     /// <summary>
-    /// Disposes the canvas if it implements IDisposable and drops the reference; the next
+    /// Disposes the canvas, which takes it off mGrid, and drops the reference; the next
     /// DrawingCanvas call creates a new canvas and adds it to mGrid.
     /// </summary>
     public void DeleteDrawingCanvas() {
       if (mCanvas != null) {
-        IDisposable disposable = mCanvas as IDisposable;
-        if (disposable != null)
-          disposable.Dispose();
+        mCanvas.Dispose();
         mCanvas = null;
       }
     }
