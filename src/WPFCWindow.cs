@@ -246,9 +246,8 @@ namespace WPFC {
       mUseCustomWindowIcon = useCustomIcon;
       mRefreshDelegate = null;
       mDelegateHwnd = null;
-      // Starts at 2, the same value as IDCANCEL; SetCancelObjectID and GetCancelObjectID only
-      // store and return it.
-      mCancelObjectID = 2;
+      // Starts at IDCANCEL; SetCancelObjectID and GetCancelObjectID only store and return it.
+      mCancelObjectID = (int) IDCANCEL;
       mCancelButton = null;
       mDefaultButton = null;
     }
