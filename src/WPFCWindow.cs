@@ -462,46 +462,46 @@ namespace WPFC {
     /// Will be used by GetDefaultButton, GetCancelButton
     /// </summary>
     public Button GetButton(object parent, string propertyName) {
-      Button button1 = null;
-      DependencyObject parent1 = (DependencyObject) parent;
+      Button found = null;
+      DependencyObject parentObject = (DependencyObject) parent;
       // Depth-first search of the visual tree first; each child is tested, then searched
       // recursively before its next sibling. Only "IsDefault" and "IsCancel" can match, via
       // ButtonWithProperty; any other name finds nothing.
-      for (int index = 0; index < VisualTreeHelper.GetChildrenCount(parent1); ++index) {
-        DependencyObject child = VisualTreeHelper.GetChild(parent1, index);
+      for (int index = 0; index < VisualTreeHelper.GetChildrenCount(parentObject); ++index) {
+        DependencyObject child = VisualTreeHelper.GetChild(parentObject, index);
         if (child != null) {
           FrameworkElement frameworkElement = child as FrameworkElement;
           if (frameworkElement != null && this.ButtonWithProperty(frameworkElement as Button, propertyName))
             return frameworkElement as Button;
         }
-        button1 = this.GetButton(child, propertyName);
-        if (button1 != null)
-          return button1;
+        found = this.GetButton(child, propertyName);
+        if (found != null)
+          return found;
       }
       // Logical-tree pass, reached only when the visual search found nothing. It still finds
       // buttons whose visual tree has not been built yet.
-      foreach (object parent2 in LogicalTreeHelper.GetChildren(parent1))
+      foreach (object logicalChild in LogicalTreeHelper.GetChildren(parentObject))
       {
-        Button button2;
-        if (parent2 != null && parent2 is FrameworkElement)
+        Button childButton;
+        if (logicalChild != null && logicalChild is FrameworkElement)
         {
-          Button button3;
-          if ((button2 = parent2 as Button) != null)
+          Button result;
+          if ((childButton = logicalChild as Button) != null)
           {
-            if (!this.ButtonWithProperty(button2, propertyName))
+            if (!this.ButtonWithProperty(childButton, propertyName))
               continue;
-            button3 = button2;
+            result = childButton;
           }
           else
           {
-            button3 = this.GetButton(parent2, propertyName);
-            if (button3 == null)
+            result = this.GetButton(logicalChild, propertyName);
+            if (result == null)
               continue;
           }
-          return button3;
+          return result;
         }
       }
-      return button1;
+      return found;
     }
 
     /// <summary>
@@ -552,19 +552,19 @@ namespace WPFC {
       // The current default is found in the cache or, failing that, by searching the whole window,
       // and has IsDefault cleared before the new ID is looked up.
       Button defOldBtn = this.mDefaultButton;
-      Button button2;
+      Button oldDefault;
       if (defOldBtn != null)
-        button2 = defOldBtn;
+        oldDefault = defOldBtn;
       else
-        button2 = this.GetDefaultButton(this);
-      if (button2 != null)
-        button2.IsDefault = false;
+        oldDefault = this.GetDefaultButton(this);
+      if (oldDefault != null)
+        oldDefault.IsDefault = false;
       // If nID does not resolve to a Button, the method returns without marking a new default.
-      Button button1 = this.GetObject(nID) as Button;
-      if (button1 == null)
+      Button newDefault = this.GetObject(nID) as Button;
+      if (newDefault == null)
         return;
-      button1.IsDefault = true;
-      this.mDefaultButton = button1;
+      newDefault.IsDefault = true;
+      this.mDefaultButton = newDefault;
     }
 
     public void SetCancelObjectID(int nID) {
@@ -750,12 +750,12 @@ namespace WPFC {
           return;
         IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
         unsafe {
-          HWND__* pTmpHwnd = (HWND__*) hwnd.ToPointer();
+          HWND__* hWindow = (HWND__*) hwnd.ToPointer();
           // If this window has native focus it is released through ReleaseWindowFocus; otherwise
           // focus is set again on whichever window currently holds it.
           HWND__* hFocus = NativeMethods.GetFocus();
-          if (pTmpHwnd == hFocus)
-            NativeMethods.ReleaseWindowFocus(pTmpHwnd, 0);
+          if (hWindow == hFocus)
+            NativeMethods.ReleaseWindowFocus(hWindow, 0);
           else
             NativeMethods.SetFocus(hFocus);
         }
@@ -848,7 +848,7 @@ namespace WPFC {
           } else if (control.GetType() == typeof(TextBox)) {
             TextBox textBox = control as TextBox;
             if (textBox != null) {
-              bool bMultiLine = false;
+              bool bCenterContent = false;
               double fSize = 16.0;
               // Height of one text line at a 16-unit font size. For a font whose LineSpacing is
               // 1.2 this gives 19.2, so the threshold below is 28.8.
@@ -858,12 +858,12 @@ namespace WPFC {
               // compares false, so auto-height boxes get padding instead. Other resize modes such
               // as CanMinimize always take the padding branch.
               if ((textBox.Height < fSingleLineHeight * 1.5) && (ResizeMode == ResizeMode.NoResize)) {
-                bMultiLine = true;
+                bCenterContent = true;
               } else if ((ResizeMode == ResizeMode.CanResize || ResizeMode == ResizeMode.CanResizeWithGrip) &&
                   (textBox.VerticalAlignment != VerticalAlignment.Stretch && textBox.Height < (fSingleLineHeight * 1.5))) {
-                bMultiLine = true;
+                bCenterContent = true;
               }
-              if (bMultiLine)
+              if (bCenterContent)
                 textBox.VerticalContentAlignment = VerticalAlignment.Center;
               else {              
                 // Windows 6.2 or later gets 4 units of vertical padding; earlier versions get 3.
@@ -893,8 +893,8 @@ namespace WPFC {
                 Trigger trigger = new Trigger();
                 trigger.Property = TextBox.IsFocusedProperty;
                 trigger.Value = false;
-                Setter setterFS = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.ControlTextBrush);
-                trigger.Setters.Add(setterFS);
+                Setter foregroundSetter = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.ControlTextBrush);
+                trigger.Setters.Add(foregroundSetter);
                 Setter changeHighlightColorWhenNotFocusedSetter = new Setter(TextBoxBase.SelectionBrushProperty, System.Windows.SystemColors.HighlightBrush);
                 trigger.Setters.Add(changeHighlightColorWhenNotFocusedSetter);
                 Style style = new Style(typeof(TextBox));
@@ -921,18 +921,18 @@ namespace WPFC {
                 combo.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler(WPFCComboBox.OnTextChanged));
               // Only items that are ComboBoxItem instances when this runs get the mouse-up
               // handler; plain data items and items added later get none.
-              foreach(object fitem in combo.Items)
+              foreach(object item in combo.Items)
               {
-                if (fitem.GetType() == typeof(ComboBoxItem))
-                  (fitem as ComboBoxItem).AddHandler(ComboBoxItem.PreviewMouseUpEvent, new RoutedEventHandler(WPFCComboBox.ComboBoxItem_MouseUp), true);
+                if (item.GetType() == typeof(ComboBoxItem))
+                  (item as ComboBoxItem).AddHandler(ComboBoxItem.PreviewMouseUpEvent, new RoutedEventHandler(WPFCComboBox.ComboBoxItem_MouseUp), true);
               }
               // Replacing the Style discards any existing one; while the combo is disabled, its
               // text uses the system gray-text brush.
               Trigger trigger = new Trigger();
               trigger.Property = ComboBox.IsEnabledProperty;
               trigger.Value = false;
-              Setter setterFS = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.GrayTextBrush);
-              trigger.Setters.Add(setterFS);
+              Setter foregroundSetter = new Setter(Control.ForegroundProperty, System.Windows.SystemColors.GrayTextBrush);
+              trigger.Setters.Add(foregroundSetter);
               Style style = new Style(typeof(ComboBox));
               style.Triggers.Add(trigger);
               combo.SetValue(FrameworkElement.StyleProperty, style);
