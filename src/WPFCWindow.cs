@@ -400,9 +400,8 @@ namespace WPFC {
       // a TabItem; the tag search is limited to that tab.
       Object retObj = null;
       if (TabWindow) {
-        TabControl tabControl = mTabControl;
-        if (tabControl != null) {
-          TabItem tabItem = tabControl.Items.GetItemAt(tabItemIndex) as TabItem;
+        if (mTabControl != null) {
+          TabItem tabItem = mTabControl.Items.GetItemAt(tabItemIndex) as TabItem;
           if (tabItem != null)
             retObj = WPFCHelper.GetObjectEx(tabItem, nTag);
         }
@@ -511,8 +510,7 @@ namespace WPFC {
     public Button GetDefaultButton(object parent) {
       // A cached default button wins; otherwise the first IsDefault button found from parent is
       // returned without being cached.
-      Button defBtn = mDefaultButton;
-      return (defBtn != null) ? defBtn : GetButton(parent, "IsDefault");
+      return (mDefaultButton != null) ? mDefaultButton : GetButton(parent, "IsDefault");
     }
 
     /// <summary>
@@ -535,9 +533,8 @@ namespace WPFC {
       // flagged through this path. Clearing it drops the cache only when btn is the cached button.
       // btn must not be null.
       if (isDefault) {
-        Button defbtn = mDefaultButton;
-        if (defbtn != null)
-          defbtn.IsDefault = false;
+        if (mDefaultButton != null)
+          mDefaultButton.IsDefault = false;
         mDefaultButton = btn;
       } else if (mDefaultButton == btn)
         mDefaultButton = null;
@@ -551,12 +548,7 @@ namespace WPFC {
     public void SetDefaultButton(int nID) {
       // The current default is found in the cache or, failing that, by searching the whole window,
       // and has IsDefault cleared before the new ID is looked up.
-      Button defOldBtn = this.mDefaultButton;
-      Button oldDefault;
-      if (defOldBtn != null)
-        oldDefault = defOldBtn;
-      else
-        oldDefault = this.GetDefaultButton(this);
+      Button oldDefault = this.GetDefaultButton(this);
       if (oldDefault != null)
         oldDefault.IsDefault = false;
       // If nID does not resolve to a Button, the method returns without marking a new default.
