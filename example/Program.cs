@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using WPFC;
@@ -90,7 +91,7 @@ namespace Example {
       window.InitializeWindow(hwnd, (Grid) XamlReader.Parse(Content));
       window.MapObjectToHwnd(window, hwnd);
       // Ctrl+S posts WM_COMMAND 40001.
-      window.RegisterAcceleratorKey(2, 0x53, 40001, hwnd);
+      window.RegisterAcceleratorKey((int) ModifierKeys.Control, KeyInterop.VirtualKeyFromKey(Key.S), 40001, hwnd);
       window.EnableTabSelectionChangedEvent(true);
       window.ShowDialog();
 
